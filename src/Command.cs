@@ -31,13 +31,12 @@ namespace Lirc2Keys {
 		}
 		
 		public String run() {
-			// A null commandType, left from a short config line, throws here.
-			if (this.commandType.Equals(COMMAND_KEY)) {
+			if (COMMAND_KEY.Equals(this.commandType)) {
 				SendKeys.Send(this.commandParam);
 				return "keys sent: " + this.commandParam;
 			}
 			
-			if (this.commandType.Equals(COMMAND_RUN)) {
+			if (COMMAND_RUN.Equals(this.commandType)) {
 				try {
 					Process.Start(this.commandParam);
 					return "launched: " + this.commandParam;

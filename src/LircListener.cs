@@ -15,6 +15,7 @@ namespace Lirc2Keys {
 		private int port;
 		private Socket socket;
 		private Timer timer;
+		private Timer reconnectTimer;
 		private StringBuilder partialMessage;
 		
 		public LircListener(String host, int port, LircCommandCallback callback) {
@@ -43,6 +44,10 @@ namespace Lirc2Keys {
 								port = Int32.Parse(query[2].Trim());
 							}
 						}
+					} else if (line.StartsWith("RECONNECT:")) {
+						this.reconnectTimer = new Timer();
+						this.reconnectTimer.Interval = Int32.Parse(line.Substring(10).Trim()) * 1000;
+						this.reconnectTimer.Tick += delegate { this.reconnect(); };
 					}
 				}
 				tr.Close();
@@ -69,6 +74,9 @@ namespace Lirc2Keys {
 		}
 		
 		public bool connect() {
+			if (this.reconnectTimer != null) {
+				this.reconnectTimer.Start();
+			}
 			try {
 				setStatus("Connecting to " + host + "...");
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
@@ -129,7 +137,8 @@ namespace Lirc2Keys {
 				}
 			} catch (Exception) {
 				// Any failure, including a malformed message thrown from handleMessage, triggers a
-				// reconnect and drops the rest of the buffer.
+				// reconnect, drops the rest of the buffer and starts the next message empty.
+				this.partialMessage = new StringBuilder();
 				setStatus("Error reading from lirc, trying to reconnect...");
 				disconnect();
 				connect();
@@ -141,11 +150,11 @@ namespace Lirc2Keys {
 			// throw and lead to a reconnect in checkLirc.
 			String[] tokens = lircMessage.Split(' ');
 			String sequenceString = tokens[1];
-			// If the sequence field is not a decimal number, 1 is used, which is treated as a
-			// repeat.
+			// lircd writes the sequence as hexadecimal; if it is not a number, 1 is used, which
+			// is treated as a repeat.
 			int sequenceId = 1;
 			try {
-				sequenceId = Int32.Parse(sequenceString);
+				sequenceId = Int32.Parse(sequenceString, System.Globalization.NumberStyles.HexNumber);
 			} catch (Exception) {
 			}
 			setStatus("Recvd: " + tokens[3] + "." + tokens[2]);
