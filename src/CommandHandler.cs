@@ -22,19 +22,20 @@ namespace Lirc2Keys {
 			commandMap = new Dictionary<LircResponseDefinition, Command>();
 			
 			try {
-				System.IO.TextReader tr = new System.IO.StreamReader(file);
-				String line;
-				while ((line = tr.ReadLine()) != null) {
-					line = line.Trim();
-					// Every other line, including blank ones, becomes an entry; a duplicate
-					// remote, button and rate, or a bad rate, throws and fails the whole load.
-					if (!line.StartsWith("#") && !line.StartsWith("SERVER:") && !line.StartsWith("RECONNECT:")) {
-						Command c = new Command(line);
-						LircResponseDefinition response = new LircResponseDefinition(line);
-						commandMap.Add(response, c);
+				using (System.IO.TextReader tr = new System.IO.StreamReader(file)) {
+					String line;
+					while ((line = tr.ReadLine()) != null) {
+						line = line.Trim();
+						// Every other line, including blank ones, becomes an entry; a duplicate
+						// remote, button and rate, or a bad rate, throws and fails the whole load.
+						if (!line.StartsWith("#") && !line.StartsWith("SERVER:") && !line.StartsWith("RECONNECT:")) {
+							Command c = new Command(line);
+							LircResponseDefinition response = new LircResponseDefinition(line);
+							commandMap.Add(response, c);
+						}
 					}
+					tr.Close();
 				}
-				tr.Close();
 				return true;
 			} catch (Exception ex) {
 				if (statusCallback != null) {

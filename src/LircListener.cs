@@ -17,6 +17,7 @@ namespace Lirc2Keys {
 		private Timer timer;
 		private Timer reconnectTimer;
 		private StringBuilder partialMessage;
+		private String configError;
 		
 		public LircListener(String host, int port, LircCommandCallback callback) {
 			this.host = host;
@@ -32,31 +33,30 @@ namespace Lirc2Keys {
 			partialMessage = new StringBuilder();
 			
 			try {
-				System.IO.TextReader tr = new System.IO.StreamReader(configFile);
-				String line;
-				while ((line = tr.ReadLine()) != null) {
-					line = line.Trim();
-					if (line.StartsWith("SERVER:")) {
-						String[] query = line.Split(':');
-						if (query.Length > 1) {
-							host = query[1].Trim();
-							if (query.Length > 2) {
-								port = Int32.Parse(query[2].Trim());
+				using (System.IO.TextReader tr = new System.IO.StreamReader(configFile)) {
+					String line;
+					while ((line = tr.ReadLine()) != null) {
+						line = line.Trim();
+						if (line.StartsWith("SERVER:")) {
+							String[] query = line.Split(':');
+							if (query.Length > 1) {
+								host = query[1].Trim();
+								if (query.Length > 2) {
+									port = Int32.Parse(query[2].Trim());
+								}
 							}
+						} else if (line.StartsWith("RECONNECT:")) {
+							this.reconnectTimer = new Timer();
+							this.reconnectTimer.Interval = Int32.Parse(line.Substring(10).Trim()) * 1000;
+							this.reconnectTimer.Tick += delegate { this.reconnect(); };
 						}
-					} else if (line.StartsWith("RECONNECT:")) {
-						this.reconnectTimer = new Timer();
-						this.reconnectTimer.Interval = Int32.Parse(line.Substring(10).Trim()) * 1000;
-						this.reconnectTimer.Tick += delegate { this.reconnect(); };
 					}
+					tr.Close();
 				}
-				tr.Close();
 			} catch (Exception ex) {
-				// statusCallback can only be set after construction, so it is always null here and
-				// config errors in this constructor are never reported.
-				if (statusCallback != null) {
-					statusCallback( "ERROR parsing config file " + ex.Message );
-				}
+				// statusCallback can only be set after construction, so the error is kept and
+				// reported when it is set.
+				this.configError = "ERROR parsing config file " + ex.Message;
 			}
 		}
 		
@@ -65,6 +65,9 @@ namespace Lirc2Keys {
 		
 		public void setStatusCallback(LircStatusCallback callback) {
 			this.statusCallback = callback;
+			if (this.configError != null) {
+				setStatus(this.configError);
+			}
 		}
 		
 		private void setStatus(string message) {
@@ -97,6 +100,9 @@ namespace Lirc2Keys {
 				this.timer.Tick += new EventHandler(this.checkLirc);
 				return true;
 			} catch (Exception) {
+				if (socket != null) {
+					socket.Close();
+				}
 				setStatus("Connection failed");
 				return false;
 			}
@@ -173,7 +179,9 @@ namespace Lirc2Keys {
 			try {
 				setStatus("Disconnected");
 				this.timer.Stop();
+				this.timer.Dispose();
 				this.socket.Disconnect(true);
+				this.socket.Close();
 			} catch (Exception) {
 			}
 		}
