@@ -16,7 +16,7 @@ namespace Lirc2Keys {
 			if (splitLine.Length == 5) {
 				this.commandType = splitLine[3].Trim().ToLower();
 				this.commandParam = splitLine[4].Trim();
-				if (this.commandType.ToLower().Equals(COMMAND_KEY)) {
+				if (this.commandType.Equals(COMMAND_KEY)) {
 					// Literal spaces would be lost by the whitespace split, so a key parameter
 					// writes them as {space}.
 					this.commandParam = this.commandParam.Replace("{space}"," ");

@@ -9,7 +9,7 @@ namespace Lirc2Keys {
 		
 		public CommandHandler(String configFile, LircStatusCallback statusCallback) {
 			this.statusCallback = statusCallback;
-			if (initializeCommandMap(@configFile)) {
+			if (initializeCommandMap(configFile)) {
 				initialized = true;
 			}
 		}

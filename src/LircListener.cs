@@ -119,7 +119,7 @@ namespace Lirc2Keys {
 			try {
 				if (this.socket.Available > 0) {
 					// We will receive at least 1 byte of data
-					int bytesAvailable = Math.Min(this.socket.Available, 10000);
+					int bytesAvailable = Math.Min(this.socket.Available, rcvBuf.Length);
 					bytesReceived = this.socket.Receive(rcvBuf,
 						0,
 						bytesAvailable,
