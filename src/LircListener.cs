@@ -38,11 +38,11 @@ namespace Lirc2Keys {
 					while ((line = tr.ReadLine()) != null) {
 						line = line.Trim();
 						if (line.StartsWith("SERVER:")) {
-							String[] query = line.Split(':');
-							if (query.Length > 1) {
-								host = query[1].Trim();
-								if (query.Length > 2) {
-									port = Int32.Parse(query[2].Trim());
+							String[] serverParts = line.Split(':');
+							if (serverParts.Length > 1) {
+								host = serverParts[1].Trim();
+								if (serverParts.Length > 2) {
+									port = Int32.Parse(serverParts[2].Trim());
 								}
 							}
 						} else if (line.StartsWith("RECONNECT:")) {
