@@ -26,8 +26,8 @@ namespace Lirc2Keys {
 					String line;
 					while ((line = tr.ReadLine()) != null) {
 						line = line.Trim();
-						// Every other line, including blank ones, becomes an entry; a duplicate
-						// remote, button and rate, or a bad rate, throws and fails the whole load.
+						// Every other line, including blank ones, becomes an entry; a bad rate
+						// throws and fails the whole load.
 						if (!line.StartsWith("#") && !line.StartsWith("SERVER:") && !line.StartsWith("RECONNECT:")) {
 							Command c = new Command(line);
 							LircResponseDefinition response = new LircResponseDefinition(line);
